@@ -93,14 +93,14 @@ namespace JudgeDecryptor
             byte[] iv_bytes = Convert.FromBase64String(iv);
             try
             {
-                FileStream encrypted_file = new FileStream(encrypted_filename, FileMode.Open, FileAccess.Read);
+                using FileStream encrypted_file = new FileStream(encrypted_filename, FileMode.Open, FileAccess.Read);
                 // FileMode.Create truncates the target. The existence check above is what keeps an
                 // existing file from being replaced.
-                FileStream decrypted_file = new FileStream(original_filename, FileMode.Create, FileAccess.Write);
+                using FileStream decrypted_file = new FileStream(original_filename, FileMode.Create, FileAccess.Write);
 
                 // Cipher description: AES, CBC mode, PKCS7 padding mode
                 RijndaelManaged cipher = new RijndaelManaged();
-                CryptoStream cs = new CryptoStream(decrypted_file, cipher.CreateDecryptor(key_bytes, iv_bytes),
+                using CryptoStream cs = new CryptoStream(decrypted_file, cipher.CreateDecryptor(key_bytes, iv_bytes),
                     CryptoStreamMode.Write);
 
                 long total_bytes = encrypted_file.Length;
@@ -125,6 +125,13 @@ namespace JudgeDecryptor
             }
             catch (Exception ex)
             {
+                // The streams are already disposed here. A partial output file would make a later
+                // run with the right key report the file as already decrypted, so it is removed.
+                if (File.Exists(original_filename))
+                {
+                    File.Delete(original_filename);
+                }
+
                 throw ex;
             }
 

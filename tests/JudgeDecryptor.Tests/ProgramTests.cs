@@ -99,6 +99,11 @@ namespace JudgeDecryptor.Tests
             Assert.DoesNotContain("SUCCESS", output);
             Assert.Equal("kept", File.ReadAllText(memo_path));
             Assert.Equal(data, File.ReadAllBytes(data_path));
+
+            string corrupt_path = Path.Combine(root_dir, "corrupt.bin");
+            File.WriteAllBytes(corrupt_path + ".judge", RandomNumberGenerator.GetBytes(20));
+            Assert.ThrowsAny<Exception>(() => Run("-r", root_dir, "-e", "judge", "-k", key, "-i", iv));
+            Assert.False(File.Exists(corrupt_path));
         }
 
         [Fact]
